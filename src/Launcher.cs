@@ -227,7 +227,7 @@ namespace PelveBex
 
         internal static ProcessStartInfo CreateStartInfo(string edge)
         {
-            return new ProcessStartInfo { FileName = edge, Arguments = "--app=" + AppUrl, UseShellExecute = false, WorkingDirectory = System.IO.Path.GetDirectoryName(edge) };
+            return new ProcessStartInfo { FileName = edge, Arguments = "--app=" + AppUrl, UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(edge) };
         }
 
         /// <summary>
